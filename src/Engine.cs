@@ -65,7 +65,7 @@ public class NfcEngine
     /// <summary>In scan mode: a sticker that is already written is overwritten.</summary>
     public volatile bool ScanOverwrite;
     /// <summary>
-    /// Id of the written sticker last shown in Write mode. A second placement of the same id soon
+    /// Id of the written sticker last shown in Auto mode. A second placement of the same id soon
     /// after its lift rewrites it.
     /// </summary>
     string shownUid;
@@ -271,7 +271,7 @@ public class NfcEngine
         // off and laying it on again shortly after rewrites it.
         var holds = url ?? content;
         // Scan mode has its own overwrite rule, and the Blank and Read modes never reach here.
-        if (content != "blank" && mode == Mode.Write)
+        if (content != "blank" && mode == Mode.Auto)
         {
             double away = (DateTime.UtcNow - liftedAt).TotalSeconds;
             // Shown again if it is a different sticker, if it came back within 0.3 s (a bounce),

@@ -9,10 +9,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 
-public enum Mode { Auto, Overwrite, Read, Blank, Scan }
-
-public enum Outcome { Info, Ready, Written, Rewritten, Shown, Read, Blanked, Failed, Stopped }
-
 // One window = one job. No header, no hero, no wizard: so the person on a till or
 // in a warehouse can see the whole thing without scrolling.
 class MainForm : Form

@@ -1,4 +1,4 @@
 /// <summary>
 /// What to do when a sticker is put on.
 /// </summary>
-public enum Mode { Write, Read, Blank, Scan }
+public enum Mode { Auto, Overwrite, Read, Blank, Scan }
