@@ -80,7 +80,7 @@ public class WindowTests
     }
 
     [Fact]
-    public void StartKeepsTheLastTenAddressesNewestFirst()
+    public void StartPutsTheAddressAtTheTopOfTheHistory()
     {
         const string first = "https://example.com/a/{UUID}", second = "https://example.com/b/{UUID}";
         using (new Reader(plugged: false))
