@@ -310,8 +310,9 @@ public class NfcEngine
         // Already the address just scanned: shown rather than rewritten.
         if (held != null && string.Equals(held, address, StringComparison.OrdinalIgnoreCase))
         {
-            // The scanned address is used up, so the next sticker needs a fresh scan.
-            Pending = null;
+            // The scanned address is used up, so the next sticker needs a fresh scan. A pass scanned
+            // since then stays pending.
+            Interlocked.CompareExchange(ref Pending, null, address);
             report(new Report { Outcome = Outcome.Written, TagUid = t.Uid, Url = address,
                 Message = "Already holds this address (" + t.Type + ")\r\n" + address });
             Beep(1800, 120);
@@ -350,7 +351,8 @@ public class NfcEngine
             throw new TagError("It didn't read back what was written. Lay it on again.");
 
         bool replaced = content != "blank";
-        Pending = null;
+        // Only the address written is used up; a pass scanned while writing stays pending.
+        Interlocked.CompareExchange(ref Pending, null, url);
         report(new Report { Outcome = replaced ? Outcome.Rewritten : Outcome.Written, TagUid = t.Uid, Url = url, Previous = replaced ? holds : "",
             Message = (replaced ? "Rewritten (" : "Written (") + t.Type + ", " + (clock.ElapsedMilliseconds / 1000.0).ToString("0.0") + " s)\r\n" + url });
         Beep(1800, 120);

@@ -40,6 +40,7 @@ class MainForm : Form
     readonly ListBox history = new ListBox();
 
     NfcEngine engine;
+    Thread worker;
     bool running;
     int written;
 
@@ -207,8 +208,9 @@ class MainForm : Form
         SetStatus(Neutral, "Type the address, then press Start.");
         UpdateCount();
 
-        // Tells the worker to stop when the window closes.
-        FormClosing += delegate { if (engine != null) engine.Stop(); };
+        // Tells the worker to stop when the window closes, and waits for it, so it never reports
+        // to a window that is gone.
+        FormClosing += delegate { if (engine != null) { engine.Stop(); worker.Join(); } };
     }
 
     Mode SelectedMode
@@ -330,7 +332,7 @@ class MainForm : Form
         // Only the second scan entry overwrites; the first leaves stickers that already hold an
         // address alone.
         engine.ScanOverwrite = mode == Mode.Scan && ScanOverwrites;
-        var worker = new Thread(() => engine.Run(template, mode));
+        worker = new Thread(() => engine.Run(template, mode));
         // A background thread does not keep the process alive if the window closes mid-run.
         worker.IsBackground = true;
         worker.Start();
@@ -424,8 +426,8 @@ class MainForm : Form
         // Everything tapped, newest first, so a long shift is still auditable.
         string line = DateTime.Now.ToString("HH:mm:ss") + "  " + r.Message.Replace("\r\n", "  ");
         history.Items.Insert(0, line);
-        // Capped at 500 lines. The oldest line is at the bottom and is the one dropped.
-        if (history.Items.Count > 500) history.Items.RemoveAt(history.Items.Count - 1);
+        // Capped at 500 lines, scan lines included. The oldest are at the bottom and are dropped.
+        while (history.Items.Count > 500) history.Items.RemoveAt(history.Items.Count - 1);
 
         // The stop notice goes to the on-screen list but not the CSV. Log itself also drops Info
         // and Ready.

@@ -54,8 +54,9 @@ class Window : IDisposable
 
     public void Dispose()
     {
-        // Waits for the engine's Stopped, so that it never reaches the next test's sticker.
-        if (Get<bool>("running"))
+        // Waits for the engine's Stopped, so that it never reaches the next test's sticker. A closed
+        // window has waited for it already.
+        if (Get<bool>("running") && !Form.IsDisposed)
         {
             Get<NfcEngine>("engine").Stop();
             Until(() => !Get<bool>("running"));
@@ -125,6 +126,11 @@ public class WindowTests
             w.Press(w.Address, Keys.Return);
             Assert.Equal("https://gartetor.com/t/abc/abcdef12-3456", engine.Pending);
             Assert.Contains(",scanned,,\"https://gartetor.com/t/abc/abcdef12-3456\",", w.Log[2]);
+
+            // Closing the window mid-session waits for the worker, so it never reports to a window
+            // that is gone: that throws on the worker and ends the program.
+            w.Form.Close();
+            Assert.False(w.Get<Thread>("worker").IsAlive);
         }
     }
 
