@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -184,7 +185,7 @@ public class NfcEngine
         // Bytes 10 and 11 are the static lock bytes and byte 15 is the CC access byte. Any nonzero
         // value counts as locked.
         t.Locked = head[10] != 0 || head[11] != 0 || head[15] != 0;
-        var data = new System.Collections.Generic.List<byte>();
+        var data = new List<byte>();
         // Reads 16 bytes per step. Page 68 caps it at 256 bytes, so large chips are never read in
         // full.
         for (int p = 4; p < 4 + t.DataBytes / 4 && p < 68; p += 4)
@@ -196,7 +197,7 @@ public class NfcEngine
         return t;
     }
 
-    static bool NeedsMore(System.Collections.Generic.List<byte> data)
+    static bool NeedsMore(List<byte> data)
     {
         // An all-zero first 16 bytes is taken as blank, with no need to read further.
         if (Array.TrueForAll(data.GetRange(0, Math.Min(16, data.Count)).ToArray(), b => b == 0)) return false;
@@ -344,7 +345,7 @@ public class NfcEngine
             WritePage(card, 4, Take(bytes, 4));
         }
         catch (TagError e) { throw new TagError(e.Message + " It is left blank: lay it on again."); }
-        var check = new System.Collections.Generic.List<byte>();
+        var check = new List<byte>();
         // Reads back in 16-byte steps until the whole message, padding included, has been read.
         for (int p = 4; check.Count < bytes.Length; p += 4) check.AddRange(Read4(card, p));
         if (!Take(check, bytes.Length).SequenceEqual(bytes))
@@ -366,16 +367,16 @@ public class NfcEngine
         for (byte i = 4; i >= 1; i--)
             if (url.StartsWith(UriPrefixes[i], StringComparison.Ordinal)) { prefix = i; body = url.Substring(UriPrefixes[i].Length); break; }
 
-        var rec = new System.Collections.Generic.List<byte> { prefix };
+        var rec = new List<byte> { prefix };
         rec.AddRange(Encoding.UTF8.GetBytes(body));
         // The record length has to fit in one byte, because this builds a short record.
         if (rec.Count > 250) throw new TagError("The address is too long.");
 
         // D1 is MB, ME, SR and well-known TNF; 01 is the type length.
-        var msg = new System.Collections.Generic.List<byte> { 0xD1, 0x01, (byte)rec.Count, (byte)'U' };
+        var msg = new List<byte> { 0xD1, 0x01, (byte)rec.Count, (byte)'U' };
         msg.AddRange(rec);
         // One length byte is enough: 4 + 250 = 254, just below the FF escape.
-        var tlv = new System.Collections.Generic.List<byte> { 0x03, (byte)msg.Count };
+        var tlv = new List<byte> { 0x03, (byte)msg.Count };
         tlv.AddRange(msg);
         tlv.Add(0xFE);
         while (tlv.Count % 4 != 0) tlv.Add(0x00);
@@ -452,7 +453,7 @@ public class NfcEngine
                 if (rc != 0) throw new TagError("Couldn't " + what + " (0x" + rc.ToString("X8") + "). Hold the sticker still and lay it on again.");
                 throw new TagError("Couldn't " + what + " (reader said " + Hex(Take(resp, len)) + "). If this sticker fails every time, it isn't an NTAG chip.");
             }
-            System.Threading.Thread.Sleep(80);
+            Thread.Sleep(80);
         }
     }
 
@@ -503,6 +504,6 @@ public class NfcEngine
     /// <summary>
     /// Pads with zeros when the source is shorter than n.
     /// </summary>
-    static byte[] Take(System.Collections.Generic.IEnumerable<byte> a, int n) { var r = new byte[n]; var i = 0; foreach (var b in a) { if (i >= n) break; r[i++] = b; } return r; }
-    static System.Collections.Generic.IEnumerable<byte> Skip(byte[] a, int n) { for (; n < a.Length; n++) yield return a[n]; }
+    static byte[] Take(IEnumerable<byte> a, int n) { var r = new byte[n]; var i = 0; foreach (var b in a) { if (i >= n) break; r[i++] = b; } return r; }
+    static IEnumerable<byte> Skip(byte[] a, int n) { for (; n < a.Length; n++) yield return a[n]; }
 }
